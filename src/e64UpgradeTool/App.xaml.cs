@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace e64UpgradeTool
+{
+    public partial class App : Application
+    {
+    }
+}
