@@ -10,14 +10,6 @@ using System.IO.Packaging;
 
 namespace Bratazo.Tools
 {
-    interface IExtractUpgradeFileContext
-    {
-        String UpgradeFile { get; }
-        String UpgradePath { get; }
-        String UploadPath { get; }
-        void Log(String logMessage);
-    }
-
     class ExtractUpgradeFile : SequenceItem
     {
         IExtractUpgradeFileContext context;

@@ -12,17 +12,6 @@ using System.Net;
 
 namespace Bratazo.Tools
 {
-    interface IHttpCheckFirmwareContext
-    {
-        String Address { get; }
-        Boolean VersionCheckEnabled { get; }
-        Boolean ManufacturerCheckEnabled { get; }
-        void VersionFromString(String versionString);
-        void ManufacturerFromString(String manufacturerString);
-        Boolean CheckVersion();
-        void Log(String logMessage);
-    }
-
     class HttpCheckFirmware : SequenceItem
     {
         IHttpCheckFirmwareContext context;

@@ -11,14 +11,6 @@ using System.Net;
 
 namespace Bratazo.Tools
 {
-    interface IHttpCheckFirmwareVersionContext
-    {
-        String Address { get; }
-        void VersionFromString(String versionString);
-        Boolean CheckVersion();
-        void Log(String logMessage);
-    }
-
     class HttpCheckFirmwareVersion : SequenceItem
     {
         IHttpCheckFirmwareVersionContext context;

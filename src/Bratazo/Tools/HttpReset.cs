@@ -9,11 +9,6 @@ using System.Net;
 
 namespace Bratazo.Tools
 {
-    interface IHttpResetContext
-    {
-        String Address { get; }
-    }
-
     class HttpReset : SequenceItem
     {
         IHttpResetContext context;

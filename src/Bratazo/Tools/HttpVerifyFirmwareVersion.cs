@@ -10,13 +10,6 @@ using System.Net;
 
 namespace Bratazo.Tools
 {
-    interface IHttpVerifyFirmwareVersionContext
-    {
-        String Address { get; }
-        void VersionFromString(String versionString);
-        Boolean VerifyVersion();
-    }
-
     class HttpVerifyFirmwareVersion : SequenceItem
     {
         IHttpVerifyFirmwareVersionContext context;

@@ -14,14 +14,6 @@ using System.Windows;
 
 namespace Bratazo.Tools
 {
-    interface IUploadFilesContext
-    {
-        String Address { get; }
-        String UploadPath { get; }
-        String Password { get; }
-        void Log(String logMessage);
-    }
-
     class UploadFiles : SequenceItem
     {
         IUploadFilesContext context;

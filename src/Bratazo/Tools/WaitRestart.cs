@@ -9,11 +9,6 @@ using System.Windows;
 
 namespace Bratazo.Tools
 {
-    interface IWaitRestartContext
-    {
-        Int32 WaitTime { get; }
-    }
-
     class WaitRestart : SequenceItem
     {
         IWaitRestartContext context;
