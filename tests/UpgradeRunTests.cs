@@ -140,8 +140,9 @@ namespace e64UpgradeTool.Tests
                 {
                     while (true)
                     {
-                        listener.AcceptTcpClient().Close();
+                        TcpClient client = listener.AcceptTcpClient();
                         Interlocked.Increment(ref connections);
+                        client.Close();
                     }
                 }
                 catch (SocketException) { }
