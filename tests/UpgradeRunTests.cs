@@ -20,8 +20,7 @@ namespace e64UpgradeTool.Tests
     public class UpgradeRunTests : IDisposable
     {
         e64Context context = new e64Context();
-        Process device = StartDevice();
-        String deviceAddress;
+        Process device = null;
         Byte[] checkedVersion, checkedManufacturer, verifiedVersion;
         Int32 checkPrompts = 0, verifyPrompts = 0;
 
@@ -31,14 +30,16 @@ namespace e64UpgradeTool.Tests
             context.manufacturerCheckEnabled = true;
             context.waitTime = 100;
             context.upgradeFile = context.upgradePath + "\\" + "BRATAZO_NCI_Firmware" + ".zip";
-            deviceAddress = Regex.Match(device.StandardOutput.ReadLine(), "HTTP on (\\S+),").Groups[1].Value;
         }
 
         public void Dispose()
         {
-            if (!device.HasExited)
-                device.Kill();
-            device.Dispose();
+            if (device != null)
+            {
+                if (!device.HasExited)
+                    device.Kill();
+                device.Dispose();
+            }
             context.Clear();
         }
 
@@ -82,21 +83,25 @@ namespace e64UpgradeTool.Tests
             }
         }
 
-        static Process StartDevice()
+        /// <summary>
+        /// Starts the stand-in on free loopback ports and returns its HTTP address.
+        /// </summary>
+        String StartDevice()
         {
-            String device = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..",
+            String script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..",
                                          "stubs", "device.py");
             ProcessStartInfo start = new ProcessStartInfo("/usr/bin/python3",
-                "\"" + device + "\" --http-port 0 --ftp-port 0 --version 04020305 --manufacturer 00CE");
+                "\"" + script + "\" --http-port 0 --ftp-port 0 --version 04020305 --manufacturer 00CE");
             start.UseShellExecute = false;
             start.RedirectStandardOutput = true;
-            return Process.Start(start);
+            device = Process.Start(start);
+            return Regex.Match(device.StandardOutput.ReadLine(), "HTTP on (\\S+),").Groups[1].Value;
         }
 
         [Fact]
         public void UpgradeRunEndsWithTheDevicesVersionAndThePackageUnpacked()
         {
-            context.address = deviceAddress;
+            context.address = StartDevice();
             Sequence sequence = UpgradeSequence();
             Run(sequence, true);
 
@@ -115,7 +120,7 @@ namespace e64UpgradeTool.Tests
         [Fact]
         public void NoAtTheCheckPromptStopsTheRunBeforeUnpacking()
         {
-            context.address = deviceAddress;
+            context.address = StartDevice();
             Sequence sequence = UpgradeSequence();
             Run(sequence, false);
 
