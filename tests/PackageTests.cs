@@ -38,10 +38,13 @@ namespace e64UpgradeTool.Tests
                 Directory.CreateDirectory(context.UploadPath);
                 File.WriteAllText(context.UploadPath + "\\left_over.bin", "old");
                 context.upgradeFile = context.upgradePath + "\\" + "BRATAZO_NCI_Firmware" + ".zip";
+                Byte[] package = File.ReadAllBytes(context.upgradeFile);
 
                 Assert.True(new ExtractUpgradeFile(context).Execute());
                 String[] files = Directory.GetFiles(context.UploadPath);
                 Assert.Equal(new String[] { "nci_firmware.bin" }, Array.ConvertAll(files, Path.GetFileName));
+                // The package is only read, never written back.
+                Assert.Equal(package, File.ReadAllBytes(context.upgradeFile));
 
                 context.upgradeFile = context.upgradePath + "\\" + "BRATAZO_NCI_Missing" + ".zip";
                 Assert.False(new ExtractUpgradeFile(context).Execute());

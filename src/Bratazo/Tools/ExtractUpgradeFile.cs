@@ -25,7 +25,8 @@ namespace Bratazo.Tools
         {
             bool ok = false;
             DirectoryInfo di;
-            Package pkg;
+            Package pkg = null;
+            FileStream fs = null;
 
             Byte[] buffer = new Byte[4096];
 
@@ -43,11 +44,10 @@ namespace Bratazo.Tools
                     fi.Delete();
 
                 // extract the upgrade file
-                pkg = Package.Open(context.UpgradeFile, FileMode.Open);
+                pkg = Package.Open(context.UpgradeFile, FileMode.Open, FileAccess.Read);
                 foreach (PackagePart part in pkg.GetParts())
                 {
                     Stream stream;
-                    FileStream fs;
                     Int32 count;
 
                     // Part URIs start with '/', which Substring(1) drops. For example, part
@@ -64,6 +64,7 @@ namespace Bratazo.Tools
                         fs.Write(buffer, 0, count);
 
                     fs.Close();
+                    stream.Close();
                 }
                 pkg.Close();
                 ok = true;
@@ -75,6 +76,12 @@ namespace Bratazo.Tools
             {
                 context.Log("ExtractUpgradeFile failed");
                 context.Log(ex.Message);
+            }
+            finally
+            {
+                // a failed copy leaves the output file and the package open; close both
+                if (fs != null) fs.Close();
+                if (pkg != null) pkg.Close();
             }
             return ok;
         }
