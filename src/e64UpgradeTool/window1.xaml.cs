@@ -156,6 +156,10 @@ namespace e64UpgradeTool
                 {
                     MessageBoxResult result;
 
+                    // Cleared before any prompt, so that ticks inside the prompt's modal loop do not
+                    // open it again.
+                    context.checkVersion = false;
+
                     // A missing or unreadable version reply always ends the run here. The user can
                     // only acknowledge the message.
                     if (!context.versionValid)
@@ -241,6 +245,8 @@ namespace e64UpgradeTool
                 {
                     Byte[] version = context.Version;
                     MessageBoxResult result;
+
+                    context.verifyVersion = false;
 
                     if (!context.versionValid)
                     {
@@ -662,10 +668,10 @@ namespace e64UpgradeTool
                 // Only embedded resources whose names end in ".zip" are copied out.
                 if (names[i].EndsWith(".zip"))
                 {
+                    Stream inStream = null;
+                    FileStream outFileStream = null;
                     try
                     {
-                        Stream inStream;
-                        FileStream outFileStream;
                         Int32 count;
                         inStream = assembly.GetManifestResourceStream(names[i]);
                         // The file name is the text after the second-to-last '.'. For example,
@@ -685,6 +691,11 @@ namespace e64UpgradeTool
                     catch 
                     {
                         // if file already exists exception is thrown
+                    }
+                    finally
+                    {
+                        if (outFileStream != null) outFileStream.Close();
+                        if (inStream != null) inStream.Close();
                     }
                 }
             }
