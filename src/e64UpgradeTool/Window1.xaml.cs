@@ -108,7 +108,7 @@ namespace e64UpgradeTool
             }
         }
 
-        private void dispatcherTimer_Tick(object send, EventArgs e)
+        private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             String error = null;
             Boolean ok = true;

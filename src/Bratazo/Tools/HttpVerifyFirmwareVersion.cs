@@ -27,9 +27,9 @@ namespace Bratazo.Tools
             Stream responseStream = null;
             StreamReader streamReader = null;
             Boolean ok = false;
-            // timeout becomes true only after a reply has been parsed and VerifyVersion has
+            // answered becomes true only after a reply has been parsed and VerifyVersion has
             // returned. It is the retry loop's exit condition.
-            Boolean timeout = false;
+            Boolean answered = false;
 
             Int32 retry = 0;
             // Attempts follow each other with no pause. Each GetResponse can wait up to its 5000
@@ -55,7 +55,7 @@ namespace Bratazo.Tools
                     // A parsed reply ends the loop even when VerifyVersion returns false. Only an
                     // exception leads to another attempt.
                     ok = context.VerifyVersion();
-                    timeout = true;
+                    answered = true;
                 }
                 catch (Exception)
                 {
@@ -79,14 +79,14 @@ namespace Bratazo.Tools
                     streamReader = null;
                 }
 
-                if (timeout) break;
+                if (answered) break;
                 retry++;
             }
 
             // After three failed attempts, the version is marked invalid and VerifyVersion is
             // still called, so the user sees a failure message and the window's answer becomes the
             // result.
-            if (!timeout)
+            if (!answered)
             {
                 context.VersionFromString(null);
                 ok = context.VerifyVersion();
